@@ -65,4 +65,60 @@ namespace ADODB
 		[DispId(0x12)]
 		void LoadFromFile([MarshalAs(UnmanagedType.BStr), In] string FileName);
 	}
+
+	[TypeIdentifier]
+	[ComImport, Guid("0000054C-0000-0010-8000-00AA006D2EA4")]
+	public interface Field20
+	{
+		string Name { [DispId(0x44c)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+		DataTypeEnum Type { [DispId(0x44e)] get; }
+	}
+
+	[TypeIdentifier]
+	[ComImport, Guid("00000534-0000-0010-8000-00AA006D2EA4")]
+	public interface _ADO
+	{
+	}
+
+	[TypeIdentifier]
+	[ComImport, Guid("00000512-0000-0010-8000-00AA006D2EA4")]
+	public interface _Collection
+	{
+		int Count { [DispId(1)] get; }
+	}
+
+	[TypeIdentifier]
+	[ComImport, Guid("00000506-0000-0010-8000-00AA006D2EA4")]
+	public interface Fields15
+	{
+	}
+
+	[TypeIdentifier]
+	[ComImport, Guid("0000054D-0000-0010-8000-00AA006D2EA4")]
+	public interface Fields20
+	{
+	}
+
+	[TypeIdentifier("b691e011-1797-432e-907a-4d8c69339129", "ADODB.DataTypeEnum")]
+	[Guid("0000051F-0000-0010-8000-00aa006d2ea4")]
+	public enum DataTypeEnum
+	{
+		adEmpty = 0,
+		adBSTR = 8
+	}
+
+	[TypeIdentifier("b691e011-1797-432e-907a-4d8c69339129", "ADODB.ConnectModeEnum")]
+	[Guid("00000521-0000-0010-8000-00aa006d2ea4")]
+	public enum ConnectModeEnum
+	{
+		adModeUnknown = 0
+	}
+
+	/// <summary>
+	/// The coclass interface of ADO's Stream: new Stream() makes a StreamClass.
+	/// </summary>
+	[ComImport, Guid("00000565-0000-0010-8000-00AA006D2EA4"), CoClass(typeof(StreamClass))]
+	public interface Stream : _Stream
+	{
+	}
 }

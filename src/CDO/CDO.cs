@@ -39,4 +39,41 @@ namespace CDO
 		[DispId(0)]
 		IBodyPart this[[In] int Index] { [return: MarshalAs(UnmanagedType.Interface)] get; }
 	}
+
+	[ComImport, Guid("CD000029-8B95-11D1-82DB-00C04FB1625D"), TypeIdentifier]
+	public interface IDataSource
+	{
+		[DispId(0x25f)]
+		void OpenObject([In, MarshalAs(UnmanagedType.IUnknown)] object Source, [In, MarshalAs(UnmanagedType.BStr)] string InterfaceName);
+		[DispId(0x262)]
+		void Save();
+	}
+
+	/// <summary>
+	/// The coclass interface of CDO's Message: new Message() makes a MessageClass.
+	/// </summary>
+	[ComImport, Guid("CD000020-8B95-11D1-82DB-00C04FB1625D"), CoClass(typeof(MessageClass))]
+	public interface Message
+	{
+		[DispId(0x201)]
+		string BCC { [return: MarshalAs(UnmanagedType.BStr)] get; }
+		[DispId(0x202)]
+		string CC { [return: MarshalAs(UnmanagedType.BStr)] get; }
+		[DispId(0x204)]
+		string From { [return: MarshalAs(UnmanagedType.BStr)] get; }
+		[DispId(0x20c)]
+		DateTime SentOn { get; }
+		[DispId(0x20d)]
+		string Subject { [return: MarshalAs(UnmanagedType.BStr)] get; }
+		[DispId(0x20e)]
+		string To { [return: MarshalAs(UnmanagedType.BStr)] get; }
+		[DispId(0x20f)]
+		string TextBody { [return: MarshalAs(UnmanagedType.BStr)] get; }
+		[DispId(0x218)]
+		IBodyPart BodyPart { [return: MarshalAs(UnmanagedType.Interface)] get; }
+		[DispId(0x219)]
+		IDataSource DataSource { [return: MarshalAs(UnmanagedType.Interface)] get; }
+		[DispId(0x21a)]
+		Fields Fields { [return: MarshalAs(UnmanagedType.Interface)] get; }
+	}
 }

@@ -50,17 +50,6 @@ namespace MsgHeader
 
     #region Consts for Storage indices
 
-    public enum STGTY
-    {
-        /// <summary>
-        /// Values must match the OLE STGTY constants, which start at 1, because STATSTG.type is
-        /// compared with them.
-        /// </summary>
-        STGTY_STORAGE = 1,
-        STGTY_STREAM,
-        STGTY_LOCKBYTES,
-        STGTY_PROPERTY,
-    };
     /// <summary>
     /// Values are passed straight to the OLE enumeration and stat calls, so they must keep their
     /// OLE values.

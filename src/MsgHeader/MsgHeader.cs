@@ -82,7 +82,7 @@ namespace MsgHeader
 
             if ((m_nRetVal=NativeMethods.StgIsStorageFile(sMsg)) == 0)
             {
-                m_nRetVal = NativeMethods.StgOpenStorage(sMsg, null, STGM.SHARE_DENY_WRITE, IntPtr.Zero, 0, out m_cStg);
+                m_nRetVal = NativeMethods.StgOpenStorage(sMsg, null, NativeMethods.STGM.SHARE_DENY_WRITE, IntPtr.Zero, 0, out m_cStg);
                 m_bOpened = (m_nRetVal == 0);
                 m_bIsStorage = true;
                 if (m_bOpened)
