@@ -760,7 +760,7 @@ namespace MsgHeader
                             arrB[nChunk - 1, k - (nChunk - 1) * 16] = sStgContent[k];
 
                         k = 0;
-                        for (; k < sdata.Length / 16; k++)
+                        for (; k < nChunk; k++)
                         {
                             byte[] b = new byte[4];
                             long c = 0;
