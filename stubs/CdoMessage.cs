@@ -15,6 +15,7 @@ namespace CDO
 	public class MessageClass : Message, IDataSource
 	{
 		private MimeMessage m_cMime = new MimeMessage();
+		private HeaderFields m_cFields;
 
 		public IDataSource DataSource
 		{
@@ -29,6 +30,7 @@ namespace CDO
 			byte[] aData = new byte[((_Stream)Source).Size];
 			((IStream)Source).Read(aData, aData.Length, IntPtr.Zero);
 			m_cMime = MimeMessage.Load(new MemoryStream(aData));
+			m_cFields = null;
 		}
 
 		/// <summary>
@@ -60,7 +62,7 @@ namespace CDO
 
 		public ADODB.Fields Fields
 		{
-			get { return new HeaderFields(m_cMime.Headers); }
+			get { return m_cFields ?? (m_cFields = new HeaderFields(m_cMime.Headers)); }
 		}
 
 		/// <summary>
