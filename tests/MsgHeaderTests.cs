@@ -189,18 +189,23 @@ namespace MsgHeader.Tests
         [Fact]
         public void Attachments_OfAMsgIncludeThoseInsideAMimeAttachment()
         {
-            string sMime = "Content-Type: multipart/mixed; boundary=\"YY\"\r\n\r\n" +
-                "--YY\r\nContent-Type: application/octet-stream; name=\"inner.txt\"\r\n" +
+            // The boundary holds characters that a regex reads as syntax; notes.csv is UTF-8 in quoted-printable.
+            string sMime = "Content-Type: multipart/mixed; boundary=\"=_YY+(1)\"\r\n\r\n" +
+                "--=_YY+(1)\r\nContent-Type: application/octet-stream; name=\"inner.txt\"\r\n" +
                 "Content-Disposition: attachment; filename=\"inner.txt\"\r\n" +
                 "Content-Transfer-Encoding: base64\r\n\r\n" + Convert.ToBase64String(Fixture.Data) + "\r\n" +
-                "--YY\r\nContent-Type: text/plain; charset=us-ascii\r\n\r\nsigned text\r\n\r\n--YY--\r\n";
+                "--=_YY+(1)\r\nContent-Type: text/csv; charset=utf-8; name=\"notes.csv\"\r\n" +
+                "Content-Disposition: attachment; filename=\"notes.csv\"\r\n" +
+                "Content-Transfer-Encoding: quoted-printable\r\n\r\ncaf=C3=A9\r\n" +
+                "--=_YY+(1)\r\nContent-Type: text/plain; charset=us-ascii\r\n\r\nsigned text\r\n\r\n--=_YY+(1)--\r\n";
             var cMsg = Open(Fixture.WriteMsg(new Dictionary<string, object>
             {
                 { "__attach_version1.0_#00000000/__substg1.0_3707001F", "smime.p7m" },
                 { "__attach_version1.0_#00000000/__substg1.0_37010102", System.Text.Encoding.ASCII.GetBytes(sMime) },
             }));
-            Assert.Equal(new[] { "inner.txt", "smime.p7m" }, Enumerable.Range(0, cMsg.AttachmentCount).Select(cMsg.AttachmentName));
+            Assert.Equal(new[] { "inner.txt", "notes.csv", "smime.p7m" }, Enumerable.Range(0, cMsg.AttachmentCount).Select(cMsg.AttachmentName));
             Assert.Equal(BitConverter.ToString(Fixture.Data), Saved(s => cMsg.AttachmentSaveByName("inner.txt", s)));
+            Assert.Equal(BitConverter.ToString(System.Text.Encoding.UTF8.GetBytes("caf\u00e9\r\n")), Saved(s => cMsg.AttachmentSaveByName("notes.csv", s)));
         }
 
         #endregion

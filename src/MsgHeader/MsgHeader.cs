@@ -980,10 +980,10 @@ namespace MsgHeader
                 // Get boundary
                 mBoundary = Regex.Match(sContent, @"boundary=""(.*?)""");
                 boundary = mBoundary.Groups[1].Value;
-                rContents = new Regex(@"--" + boundary + @"[--]{0,1}\r\n");
+                rContents = new Regex(@"--" + Regex.Escape(boundary) + @"[--]{0,1}\r\n");
                 vElements = rContents.Split(sContent);
                 // Remove trailer of last element
-                rTrailer = new Regex(@"\r\n\r\n--" + boundary + @"--");
+                rTrailer = new Regex(@"\r\n\r\n--" + Regex.Escape(boundary) + @"--");
                 vRemoveTrailer = rTrailer.Split(vElements[vElements.Length - 1]);
                 vElements[vElements.Length - 1] = vRemoveTrailer[0];
 
@@ -1058,7 +1058,7 @@ namespace MsgHeader
                         }
                         if (decodClear.Length == 0)
                             break;
-                        decodedBytes = encoding.GetBytes(decodClear);
+                        decodedBytes = Encoding.GetEncoding("iso-8859-1").GetBytes(decodClear);//Each char holds one decoded byte
                         break;
                     default:
                         if (isMessageRFC822)
