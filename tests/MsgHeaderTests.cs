@@ -86,6 +86,7 @@ namespace MsgHeader.Tests
                 Assert.Equal(sData, Saved(s => cMsg.AttachmentSaveByName("data.bin", s)));
                 Assert.Equal(-1, cMsg.AttachmentFind("none.txt"));
                 Assert.False(cMsg.AttachmentSaveByName("none.txt", Fixture.NewPath(".bin")));
+                Assert.False(cMsg.AttachmentSaveByName("data.bin", Path.Combine(Fixture.NewPath(""), "data.bin")));
             }
             // logo.png is rendered in the body (attRenderedInBody), so it is no attachment to save.
             Assert.Equal(-1, Open(Fixture.WriteMsg()).AttachmentFind("logo.png"));

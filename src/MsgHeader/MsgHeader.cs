@@ -904,9 +904,8 @@ namespace MsgHeader
             {
                 if (i < alAttachments.Count)
                 {
-                    System.IO.BinaryWriter writer = new System.IO.BinaryWriter(System.IO.File.Open(sPath, System.IO.FileMode.Create, System.IO.FileAccess.Write));
-                    writer.Write(((strAttachment)alAttachments[i]).sContent);
-                    writer.Close();
+                    using (System.IO.BinaryWriter writer = new System.IO.BinaryWriter(System.IO.File.Open(sPath, System.IO.FileMode.Create, System.IO.FileAccess.Write)))
+                        writer.Write(((strAttachment)alAttachments[i]).sContent);
                     bRes = true;
                 }
             }
@@ -931,6 +930,7 @@ namespace MsgHeader
                 catch(Exception ex)
                 {
                     Console.Write(ex.StackTrace);
+                    bRes = false;
                 }
                 finally
                 { 
