@@ -110,6 +110,7 @@ namespace MsgHeader.Tests
             strStgInfo cText = Assert.Single(cMsg.StgProp.Cast<strStgInfo>());
             Assert.Equal("text/plain", cText.sName);
             Assert.Equal("Hello Bob.".Length, cText.nSize);
+            Assert.Equal("", cMsg.MsgGetContent("text/plain"));
         }
 
         [Theory]

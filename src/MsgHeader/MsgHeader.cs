@@ -416,6 +416,8 @@ namespace MsgHeader
         {
             if (!m_bOpened)
                 return "";
+            if(!m_bIsStorage)
+                return "";
 
             bool bIsUnicode = sStrName.EndsWith("F");
             int nIndex = SearchStorage(sStrName);
