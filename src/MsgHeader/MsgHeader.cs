@@ -94,6 +94,7 @@ namespace MsgHeader
             }
             else
             {
+                m_bIsStorage = false;
                 m_bOpened = ReadMessage(sMsg,out m_cMsg);
                 if (m_bOpened)
                 {
@@ -101,7 +102,6 @@ namespace MsgHeader
                     alSubStg.Clear();
                     ScanBodyParts(m_cMsg.BodyPart, 0);
                 }
-                m_bIsStorage = false;
             }
 
             return m_bOpened;
@@ -233,12 +233,12 @@ namespace MsgHeader
                         if (strO.sName.StartsWith("__attach_version1.0_#"))
                         {
                             stgType = StgType.StgAttach;
-                            MsgGetStorageData(strO.sName, nLevel, stgType, null);
+                            MsgGetStorageData(strO.sName, nLevel, stgType, stg);
                         }
                         else if (strO.sName.StartsWith("__recip_version1.0_#"))
                         {
                             stgType = StgType.StgRecip;
-                            MsgGetStorageData(strO.sName, nLevel, stgType, null);
+                            MsgGetStorageData(strO.sName, nLevel, stgType, stg);
                         }
                         else if (strO.sName.CompareTo("__substg1.0_3701000D") == 0)
                         {
@@ -248,7 +248,7 @@ namespace MsgHeader
                                 stgMsg.Stat(out statstg, 1);
                         }
                         else
-                            MsgGetStorageData(strO.sName, nLevel, stgType, null);
+                            MsgGetStorageData(strO.sName, nLevel, stgType, stg);
                         alSubStg.Add(strO);//Save storage to alSubStg
                         break;
                     case (int)NativeMethods.STGTY.STGTY_PROPERTY:
@@ -715,7 +715,7 @@ namespace MsgHeader
                         Index = SearchStorage(sStrName);
                         if (Index < 0)
                             Index = SearchStorage(sStrName2);
-                        else if (((strStgInfo)alSubStg[Index]).sContent.Length == 0)
+                        else if (((strStgInfo)alSubStg[Index]).sContent.Length <= 1)//Only the 0 terminator
                         {
                             Index = SearchStorage(sStrName2);
                             bIsExchange = false;
@@ -784,7 +784,7 @@ namespace MsgHeader
                         Index = SearchStorage(sStrName);
                         if (Index < 0)
                             Index = SearchStorage(sStrName2);
-                        else if (((strStgInfo)alSubStg[Index]).sContent.Length == 0)
+                        else if (((strStgInfo)alSubStg[Index]).sContent.Length <= 1)//Only the 0 terminator
                             Index = SearchStorage(sStrName2);
                         if (Index >= 0)
                         {
