@@ -245,7 +245,7 @@ namespace MsgHeader
                             IStorage stgMsg = MsgGetEmbeddedMsg(strO.sName, stg);
                             System.Runtime.InteropServices.ComTypes.STATSTG statstg;
                             if (stgMsg != null)
-                                stgMsg.Stat(out statstg, 1);
+                                stgMsg.Stat(out statstg, STATFLAG.STATFLAG_NONAME);
                         }
                         else
                             MsgGetStorageData(strO.sName, nLevel, stgType, stg);
@@ -606,14 +606,14 @@ namespace MsgHeader
                 {
                     if (m_cMsg.Fields[i].Name.Equals("urn:schemas:mailheader:" + sHeader, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        if (m_cMsg.Fields[i].Type == 0)//adEmpty
+                        if (m_cMsg.Fields[i].Type == ADODB.DataTypeEnum.adEmpty)
                             break;
                         sValue = m_cMsg.Fields[i].Value.ToString();
                         break;
                     }
                     else if (m_cMsg.Fields[i].Name.Equals("urn:schemas:mailheader:ÿþ" + sHeader, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        if (m_cMsg.Fields[i].Type == 0)//adEmpty
+                        if (m_cMsg.Fields[i].Type == ADODB.DataTypeEnum.adEmpty)
                             break;
                         sValue = m_cMsg.Fields[i].Value.ToString();
                         break;

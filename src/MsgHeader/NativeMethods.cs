@@ -74,7 +74,7 @@ namespace MsgHeader
         void SetElementTimes([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, IntPtr pctime, IntPtr patime, IntPtr pmtime);
         void SetClass(ref Guid clsid);
         void SetStateBits(uint grfStateBits, uint grfMask);
-        void Stat(out System.Runtime.InteropServices.ComTypes.STATSTG pstatstg, uint grfStatFlag);
+        void Stat(out System.Runtime.InteropServices.ComTypes.STATSTG pstatstg, STATFLAG grfStatFlag);
     }
 
     /// <summary>
