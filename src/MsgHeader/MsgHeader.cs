@@ -123,12 +123,10 @@ namespace MsgHeader
                 msg.DataSource.Save();
 
                 stream.Close();
-                stream = null;
 
                 using (System.IO.StreamReader sr = new System.IO.StreamReader(emlFileName))
                 {
                     string sMsg = sr.ReadToEnd();
-                    sr.Close();
                     Regex re = new Regex(@"^(?<headers>.*?)\r\n\r\n.*", RegexOptions.Singleline);
                     Match m = re.Match(sMsg);
                     m_sInternetHeaders = m.Groups["headers"].Value;
@@ -191,7 +189,7 @@ namespace MsgHeader
                                     ParseMultiPartContent(sContent);
                                     attach.nSize = strO.nSize - 1;
                                     attach.sContent = new byte[attach.nSize];
-                                    System.Buffer.BlockCopy(strO.sContent, 0, attach.sContent, 0, attach.nSize);
+                                    Buffer.BlockCopy(strO.sContent, 0, attach.sContent, 0, attach.nSize);
                                 }
                                 else if (sName.CompareTo("__properties_version1.0") == 0)
                                 {
@@ -369,8 +367,7 @@ namespace MsgHeader
                         });
                 attach.sContent = new byte[nSize];
 
-                ADODB._Stream aStream = bp.GetDecodedContentStream();
-                IStream anIstream = (IStream)aStream;
+                IStream anIstream = (IStream)bp.GetDecodedContentStream();
                 anIstream.Read(attach.sContent, nSize, IntPtr.Zero);
     
                 alAttachments.Add(attach);
@@ -844,7 +841,7 @@ namespace MsgHeader
                             Regex r = new Regex(@"^Date: (?<date>.*?)$", RegexOptions.Multiline);
                             Match m = r.Match(m_sInternetHeaders);
                             sValue = m.Groups["date"].Value;
-                            DateTime d = DateTime.MinValue;
+                            DateTime d;
                             if (DateTime.TryParse(sValue, out d))
                                 sValue = d.ToString("s");
                             else
