@@ -13,7 +13,7 @@ namespace MsgHeader
     [ComDefaultInterface(typeof(IMsgHeader))]
     public class MsgHeader : IMsgHeader
     {
-        #region Enumerating MsgDataType
+        #region Enumerating PidTagAttachFlags
         private enum PidTagAttachFlags
         {
             attInvisibleInHtml = 0x00000001,
@@ -148,7 +148,7 @@ namespace MsgHeader
             uint fetched;
             int nIndex = 0;
             IEnumSTATSTG ppEnum;
-            System.Runtime.InteropServices.ComTypes.STATSTG[] rguelt = new System.Runtime.InteropServices.ComTypes.STATSTG[1];
+            System.Runtime.InteropServices.ComTypes.STATSTG[] rgelt = new System.Runtime.InteropServices.ComTypes.STATSTG[1];
             if (stgT == StgType.StgRecip)
             {
                 nIndex = alDestAddr.Add("");
@@ -161,18 +161,18 @@ namespace MsgHeader
             stg.EnumElements(0, IntPtr.Zero, 0, out ppEnum);
             ppEnum.Reset();
 
-            while (ppEnum.Next(1, rguelt, out fetched) == 0)
+            while (ppEnum.Next(1, rgelt, out fetched) == 0)
             {
                 strStgInfo strO = new strStgInfo();
-                strO.sName = rguelt[0].pwcsName;
-                long cbSize = rguelt[0].cbSize;
+                strO.sName = rgelt[0].pwcsName;
+                long cbSize = rgelt[0].cbSize;
                 strO.nSize = (cbSize >= 0 && cbSize < Int32.MaxValue && cbSize <= new System.IO.FileInfo(m_sFullPath).Length) ? (Int32)cbSize : 0;
                 strO.nLevel = nLevel;
 
-                switch (rguelt[0].type)
+                switch (rgelt[0].type)
                 {
                     case (int)NativeMethods.STGTY.STGTY_STREAM:
-                        strO.sContent = MsgGetStreamData(stg, strO.sName, strO.nSize, rguelt[0].pwcsName.EndsWith("F"));
+                        strO.sContent = MsgGetStreamData(stg, strO.sName, strO.nSize, rgelt[0].pwcsName.EndsWith("F"));
                         strO.nSize = strO.sContent.Length;
                         alSubStg.Add(strO);//Save non storage to alSubStg
                         string sName = strO.sName;
@@ -1036,8 +1036,8 @@ namespace MsgHeader
                         string decodClear = "";
                         if (isMessageRFC822)
                         {
-                            string[] HTMLcontent = r1.Split(sContent, 2);
-                            decodClear = Regex.Replace(HTMLcontent[1], @"=([0-9a-fA-F]{2})|=\r\n", delegate (Match m)
+                            string[] vHeaderAndBody = r1.Split(sContent, 2);
+                            decodClear = Regex.Replace(vHeaderAndBody[1], @"=([0-9a-fA-F]{2})|=\r\n", delegate (Match m)
                             {
                                 if (!m.Groups[1].Success) // Handle soft line break: =\r\n
                                     return "";
@@ -1062,9 +1062,9 @@ namespace MsgHeader
                     default:
                         if (isMessageRFC822)
                         {
-                            string[] HTMLcontent = r1.Split(sContent, 2);
-                            if (HTMLcontent[1].Length != 0)
-                                decodedBytes = encoding.GetBytes(HTMLcontent[1]);
+                            string[] vHeaderAndBody = r1.Split(sContent, 2);
+                            if (vHeaderAndBody[1].Length != 0)
+                                decodedBytes = encoding.GetBytes(vHeaderAndBody[1]);
                         }
                         else
                             decodedBytes = encoding.GetBytes(vContent[1]);
