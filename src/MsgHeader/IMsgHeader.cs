@@ -7,13 +7,13 @@ namespace MsgHeader
 {
 	#region Enum/Struct Type for Msg files
 
+    /// <summary>
+    /// Zero marks a file that could not be classified, and the later values count up from 1 in
+    /// their declared order.
+    /// </summary>
     [ComVisible(true)]
     public enum MsgType
     {
-        /// <summary>
-        /// Zero marks a file that could not be classified, and the later values count up from 1 in
-        /// their declared order.
-        /// </summary>
         MsgInvalid = 0,
         MsgEMail,
         MsgReport,
@@ -22,13 +22,13 @@ namespace MsgHeader
         MsgTaskAcc
     }
 
+    /// <summary>
+    /// Values are the selectors for MsgGetData, so reordering them changes what COM callers
+    /// receive.
+    /// </summary>
     [ComVisible(true)]
     public enum MsgData
     {
-        /// <summary>
-        /// Values are the selectors for MsgGetData, so reordering them changes what COM callers
-        /// receive.
-        /// </summary>
         MsgSubject = 0,
         MsgFrom,
         MsgSenderName,
@@ -96,10 +96,10 @@ namespace MsgHeader
     {
         public string sName;
         public byte[] sContent;
+        public int nSize;
         /// <summary>
         /// nLevel is the nesting depth of the storage element within the file.
         /// </summary>
-        public int nSize;
         public int nLevel;
     }
     #endregion

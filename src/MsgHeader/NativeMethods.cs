@@ -41,12 +41,12 @@ namespace MsgHeader
             SHARE_DENY_WRITE = 0x00000020
         }
 
+        /// <summary>
+        /// Values must match the OLE STGTY constants, which start at 1, because STATSTG.type is
+        /// compared with them.
+        /// </summary>
         public enum STGTY
         {
-            /// <summary>
-            /// Values must match the OLE STGTY constants, which start at 1, because STATSTG.type is
-            /// compared with them.
-            /// </summary>
             STGTY_STORAGE = 1,
             STGTY_STREAM,
             STGTY_LOCKBYTES,
