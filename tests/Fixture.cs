@@ -39,7 +39,7 @@ namespace MsgHeader.Tests
         }
 
         /// <summary>
-        /// The e-mail every job reads: two recipients, a listed and a hidden attachment. The
+        /// The e-mail every test reads: two recipients, a listed and a hidden attachment. The
         /// date is the last row of its property stream. Entries may add to it or replace it.
         /// </summary>
         public static string WriteMsg(Dictionary<string, object> cEntries = null)

@@ -7,8 +7,8 @@ using Xunit;
 namespace MsgHeader.Tests
 {
     /// <summary>
-    /// One test a job, on a .msg (through the OLE32 stand-in) and an .eml (through the CDO and
-    /// ADO stand-ins), then the branches the jobs rest on.
+    /// One test for each feature, on a .msg (through the OLE32 stand-in) and an .eml (through the CDO and
+    /// ADO stand-ins), then the branches the features rest on.
     /// </summary>
     public class MsgHeaderTests : IDisposable
     {
